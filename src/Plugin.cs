@@ -102,7 +102,8 @@ namespace AutoVerk
             GUIManager.OnCustomGUIAvailable += _window.OnGuiRebuilt;
 
             // Patching comes last, so an exception earlier in Awake leaves the game unpatched.
-            _harmony = Harmony.CreateAndPatchAll(typeof(Plugin).Assembly, Guid);
+            _harmony = new Harmony(Guid);
+            _harmony.PatchAll(typeof(Plugin).Assembly);
         }
 
         /// <summary>
@@ -481,7 +482,7 @@ namespace AutoVerk
                 _window.Destroy();
             }
             Commands.Unregister();
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(Guid);
         }
     }
 }

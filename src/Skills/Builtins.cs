@@ -145,7 +145,7 @@ namespace AutoVerk.Skills
                     Param.Text("field", "or fill up a saved one", "")
                         .WithSuggestions(Fields.Names, "New field")
                         .Shows("Field", "Field", v => NewField(v) ? "or pick a saved one" : "keeps its crop and size")
-                        .WithButton("Delete", v => Fields.Delete(v.Text("field")), v => !NewField(v), pair: true, strong: true),
+                        .WithButton("Delete", v => Fields.Delete(v.Text("field")), v => !NewField(v), confirm: true, clears: true),
                     Param.Number("count", "spots in a new field", 20)
                         .Shows("Spots", "Field", _ => "plants in total")
                         .ShownWhen(NewField),

@@ -163,12 +163,12 @@ namespace AutoVerk.Skills.Farm
 
                 // The player stands behind the spot, against its path direction, scaled by
                 // StandBack.
-                Vector3 stand = pos - new Vector3(spot.PathX, 0, spot.PathZ) * StandBack;
+                Vector3 stand = pos - new Vector3((float)spot.PathX, 0, (float)spot.PathZ) * StandBack;
                 float standoff = Senses.FlatDistance(Senses.Player.transform.position, stand);
                 // Already within 0.5 of the stand point means no walk is needed.
                 if (standoff > CloseEnoughMin)
                 {
-                    yield return Try(new MoveTo(stand, 0.35f, doing: where));
+                    yield return Try(new MoveTo(stand, 0.35f, name: where));
                     float reach = Senses.FlatDistance(Senses.Player.transform.position, pos);
                     // A failed walk that still ended between 0.5 and 2.5 from the spot is close
                     // enough, and the place is tried anyway. Ending nearer than 0.5 or farther
@@ -224,7 +224,7 @@ namespace AutoVerk.Skills.Farm
             foreach (Spot spot in field.Spots())
             {
                 Vector3 at = Fields.Ground(field, spot);
-                if (SpotProbe.Probe(at, field.Spacing, plant, out Component _, out string _) == SpotState.Planted)
+                if (SpotProbe.Probe(at, (float)field.Spacing, plant, out Component _, out string _) == SpotState.Planted)
                 {
                     planted_now++;
                 }
@@ -334,7 +334,7 @@ namespace AutoVerk.Skills.Farm
             foreach (Spot spot in field.Spots())
             {
                 Vector3 at = Fields.Ground(field, spot);
-                SpotState state = SpotProbe.Probe(at, field.Spacing, plant, out Component _, out string _);
+                SpotState state = SpotProbe.Probe(at, (float)field.Spacing, plant, out Component _, out string _);
                 // Rocks are looked for only on spots that could still be planted. Blocked is
                 // included so a spot blocked by a rock shows as clearable when mining is on.
                 bool hasRock = (state == SpotState.Empty || state == SpotState.Cultivated || state == SpotState.Blocked) &&
@@ -416,7 +416,7 @@ namespace AutoVerk.Skills.Farm
                 Vector3 at = Fields.Ground(field, spot);
                 // Water, taken and blocked spots are recorded as skipped during the scan, even
                 // when they aren't the nearest.
-                SpotState state_ = SpotProbe.Probe(at, field.Spacing, plant, out Component on_, out string also);
+                SpotState state_ = SpotProbe.Probe(at, (float)field.Spacing, plant, out Component on_, out string also);
                 if (state_ == SpotState.Planted) continue;   // already planted
 
                 if (state_ == SpotState.Water) { _skipped[spot.Index] = "in the water"; continue; }

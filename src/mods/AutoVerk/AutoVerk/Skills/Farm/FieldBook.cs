@@ -163,7 +163,7 @@ namespace AutoVerk.Skills.Farm
         public static Vector3 Ground(Field field, Spot spot)
         {
             // field.Y is used only when there is no ZoneSystem to ask for the ground height.
-            var point = new Vector3(spot.X, field.Y, spot.Z);
+            var point = new Vector3((float)spot.X, (float)field.Y, (float)spot.Z);
             if (ZoneSystem.instance != null)
                 point.y = ZoneSystem.instance.GetGroundHeight(point);
             return point;
