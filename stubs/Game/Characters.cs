@@ -402,6 +402,22 @@ public class MonsterAI : BaseAI
 {
     public bool m_alerted;
     public Character m_targetCreature;
+    public float m_viewRange = 6f;
+    public float m_speed = 3f;
+
+    /// <summary>Alerted, it comes at the player it sees, up to arm's length.</summary>
+    private void FixedUpdate()
+    {
+        var player = Player.m_localPlayer;
+        var me = GetComponent<Character>();
+        if (!m_alerted || player == null || me == null || me.IsDead()) return;
+        var to = player.transform.position - transform.position;
+        to.y = 0;
+        if (to.magnitude > m_viewRange) return;
+        m_targetCreature = player;
+        if (to.magnitude > 1.3f)
+            transform.position += to.normalized * Math.Min(m_speed * Time.fixedDeltaTime, to.magnitude - 1.3f);
+    }
 
     public bool IsAlerted() => m_alerted;
     public Character GetTargetCreature() => m_targetCreature;
