@@ -1,12 +1,27 @@
 using System.IO;
+using System.Linq;
 using AutoVerk.Example;
+using UnityEngine;
 using Xunit;
 
-namespace AutoVerk.Tests
+namespace Tests
 {
     public class ConsoleTests
     {
         internal static Driver Game() => new Driver(Directory.CreateTempSubdirectory().FullName);
+
+        /// <summary>Types "autoverk run …", lets the game run, and gives the run's outcome.</summary>
+        internal static string Run(Driver game, string line, double seconds)
+        {
+            game.Type("autoverk run " + line);
+            game.Wait(seconds);
+            return game.Mod.Runner.Outcome?.ToString();
+        }
+
+        internal static string Report(Driver game) => game.Mod.Runner.Root.Report;
+
+        internal static int Count(Driver game, string item) =>
+            game.Player.GetInventory().GetAllItems().Where(i => i.m_dropPrefab.name == item).Sum(i => i.m_stack);
 
         [Fact]
         public void ARunTypedInTheConsoleFinishesWithItsOutcomeAndTheCentreMessage()

@@ -10,7 +10,7 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-namespace AutoVerk.Tests
+namespace Tests
 {
     public class LoadTests
     {

@@ -237,8 +237,13 @@ public class Player : Humanoid
         {
             FaceLookDirection();
             var step = transform.rotation * m_moveDir.normalized * ((m_run ? m_runSpeed : m_walkSpeed) * dt);
-            var next = pos + new Vector3(step.x, 0, step.z);
-            if (!Blocked(next)) pos = next;
+            // Into something solid, the body slides along it.
+            foreach (var next in new[] { pos + new Vector3(step.x, 0, step.z), pos + new Vector3(step.x, 0, 0), pos + new Vector3(0, 0, step.z) })
+                if (!Blocked(next))
+                {
+                    pos = next;
+                    break;
+                }
         }
         if (m_jump && onGround) m_fall = JumpSpeed;
         m_jump = false;
