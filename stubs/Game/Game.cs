@@ -48,12 +48,10 @@ public class Heightmap : MonoBehaviour
 {
     private readonly List<(Vector3 at, float radius)> m_cultivated = new List<(Vector3, float)>();
 
+    /// <summary>The terrain whose top is under the point.</summary>
     public static Heightmap FindHeightmap(Vector3 point) =>
-        FindObjectsByType<Heightmap>(FindObjectsSortMode.None).FirstOrDefault(h =>
-        {
-            var box = h.GetComponent<Collider>().bounds;
-            return point.x >= box.min.x && point.x <= box.max.x && point.z >= box.min.z && point.z <= box.max.z;
-        });
+        Physics.Raycast(new Vector3(point.x, 1000f, point.z), Vector3.down, out var hit, 2000f, LayerMask.GetMask("terrain"))
+            ? hit.collider.GetComponent<Heightmap>() : null;
 
     public bool IsCultivated(Vector3 point) =>
         m_cultivated.Any(c => new Vector2(point.x - c.at.x, point.z - c.at.z).magnitude <= c.radius);
