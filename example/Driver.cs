@@ -81,6 +81,9 @@ namespace AutoVerk.Example
 
         public void Wait(double seconds) => Host.Step(seconds);
 
+        /// <summary>After a change on the form, as long as the open window takes to show it.</summary>
+        private static void Settle() => Host.Step(0.26);
+
         /// <summary>The key is down for one frame.</summary>
         public void Key(KeyCode key)
         {
@@ -120,7 +123,7 @@ namespace AutoVerk.Example
                 var at = dropdown.options.FindIndex(o => string.Equals(o.text, entry, StringComparison.OrdinalIgnoreCase));
                 if (at < 0 || !dropdown.interactable) continue;
                 dropdown.value = at;
-                Host.Step();
+                Settle();
                 return true;
             }
             Show($"(no drop-down offers '{entry}')");
@@ -147,7 +150,7 @@ namespace AutoVerk.Example
                 }
                 else if (toggle != null) toggle.isOn = value == "yes";
                 else continue;
-                Host.Step();
+                Settle();
                 return true;
             }
             Show($"(no row '{label}')");
@@ -182,10 +185,14 @@ namespace AutoVerk.Example
                         : go.GetComponent<Dropdown>() is Dropdown d ? "‹" + (d.options.Count > d.value ? d.options[d.value].text : "") + " ▾›"
                         : go.GetComponent<InputField>() is InputField f ? "[" + f.text + "_]"
                         : go.GetComponent<Text>() is Text label && !inControl && label.text != "" ? label.text : null;
-                    if (text != null) items.Add((Centre(rt, panel), text));
+                    if (text != null) items.Add((TopLeft(rt, panel), text));
                 }
-                foreach (var row in items.OrderByDescending(i => i.at.y).GroupBy(i => (int)Math.Round(i.at.y / 12)))
-                    lines.Add(string.Join("   ", row.OrderBy(i => i.at.x).Select(i => i.text)));
+                // Controls whose tops sit within a few units of a row's first are on that row.
+                var rows = new List<List<(Vector2 at, string text)>>();
+                foreach (var item in items.OrderByDescending(i => i.at.y))
+                    if (rows.Count > 0 && rows[^1][0].at.y - item.at.y < 6) rows[^1].Add(item);
+                    else rows.Add(new List<(Vector2, string)> { item });
+                lines.AddRange(rows.Select(row => string.Join("   ", row.OrderBy(i => i.at.x).Select(i => i.text))));
             }
             var markers = Visible<MeshRenderer>().Where(r => r.transform.parent?.name == "AutoVerkMarkers").ToList();
             foreach (var pole in markers)
