@@ -183,6 +183,5 @@ namespace BepInEx.Logging
 
         public void LogInfo(object data) => Output($"[Info   :{SourceName}] {data}");
         public void LogWarning(object data) => Output($"[Warning:{SourceName}] {data}");
-        public void LogError(object data) => Output($"[Error  :{SourceName}] {data}");
     }
 }

@@ -143,7 +143,6 @@ namespace UnityEngine
         public static float Ceil(float v) => (float)Math.Ceiling(v);
         public static float Sqrt(float v) => (float)Math.Sqrt(v);
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-        public static float MoveTowards(float from, float to, float delta) => Math.Abs(to - from) <= delta ? to : from + Math.Sign(to - from) * delta;
     }
 
     public struct Color

@@ -227,8 +227,6 @@ namespace UnityEngine
 
         public Transform parent { get => m_parent; set => SetParent(value, true); }
         public Transform root => m_parent is null ? this : m_parent.root;
-        public int childCount => m_children.Count;
-        public Transform GetChild(int index) => m_children[index];
 
         public void SetParent(Transform p, bool worldPositionStays = true)
         {
@@ -306,7 +304,6 @@ namespace UnityEngine
         public static double timeAsDouble { get; internal set; }
         public static float time => (float)timeAsDouble;
         public static float unscaledTime => (float)timeAsDouble;
-        public static float deltaTime => Host.FrameSeconds;
         public static float fixedDeltaTime => Host.FrameSeconds;
     }
 
