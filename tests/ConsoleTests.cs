@@ -20,8 +20,16 @@ namespace Tests
 
         internal static string Report(Driver game) => game.Mod.Runner.Root.Report;
 
-        internal static int Count(Driver game, string item) =>
-            game.Player.GetInventory().GetAllItems().Where(i => i.m_dropPrefab.name == item).Sum(i => i.m_stack);
+        internal static int Count(Driver game, string item) => AutoVerk.Game.Senses.Count(item);
+
+        /// <summary>A tall solid box, for a way that can't be walked or swung through.</summary>
+        internal static GameObject Wall(Vector3 at, Vector3 size)
+        {
+            var wall = new GameObject("Wall") { layer = LayerMask.NameToLayer("static_solid") };
+            wall.transform.position = at;
+            wall.AddComponent<BoxCollider>().size = size;
+            return wall;
+        }
 
         [Fact]
         public void ARunTypedInTheConsoleFinishesWithItsOutcomeAndTheCentreMessage()

@@ -15,16 +15,7 @@ namespace Tests
         private static T Find<T>(string name) where T : Component =>
             Object.FindObjectsByType<T>(FindObjectsSortMode.None).FirstOrDefault(c => c.name.StartsWith(name));
 
-        private static ItemDrop.ItemData Item(Driver game, string id) =>
-            game.Player.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == id);
-
-        private static GameObject Wall(Vector3 at, Vector3 size)
-        {
-            var wall = new GameObject("Wall") { layer = LayerMask.NameToLayer("static_solid") };
-            wall.transform.position = at;
-            wall.AddComponent<BoxCollider>().size = size;
-            return wall;
-        }
+        private static ItemDrop.ItemData Item(Driver game, string id) => Senses.FindItem(id);
 
         [Fact]
         public void StrikeSwingsTheClubUntilTheMonsterIsDead()

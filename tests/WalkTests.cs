@@ -21,9 +21,7 @@ namespace Tests
         public void MoveToEndsStuckAfterItsJumpsAndTimesOutOnAFarPoint()
         {
             using var game = Game();
-            var wall = new GameObject("Wall") { layer = LayerMask.NameToLayer("static_solid") };
-            wall.transform.position = new Vector3(0, 0, 3);
-            wall.AddComponent<BoxCollider>().size = new Vector3(20, 6, 1);
+            var wall = Wall(new Vector3(0, 0, 3), new Vector3(20, 6, 1));
             var highest = 0f;
             game.Type("autoverk run move_to ahead=8");
             for (var i = 0; i < 400 && game.Mod.Runner.Outcome == null; i++)
@@ -43,7 +41,7 @@ namespace Tests
         {
             using var game = Game();
             Assert.Equal("ok", Run(game, "equip item=Club", 0.5));
-            Assert.True(game.Player.IsItemEquiped(game.Player.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == "Club")));
+            Assert.True(game.Player.IsItemEquiped(AutoVerk.Game.Senses.FindItem("Club")));
             Assert.Equal("not_found: no Nothing in the inventory", Run(game, "equip item=Nothing", 0.5));
             Assert.Equal("refused: Wood can't be equipped", Run(game, "equip item=Wood", 0.5));
         }

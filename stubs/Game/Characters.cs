@@ -32,9 +32,7 @@ public class Character : MonoBehaviour
     {
         if (IsDead()) return;
         var d = hit.m_damage;
-        m_health -= d.m_damage + d.m_blunt * HitData.Scale(m_damageModifiers.m_blunt)
-                    + d.m_slash * HitData.Scale(m_damageModifiers.m_slash) + d.m_pierce * HitData.Scale(m_damageModifiers.m_pierce)
-                    + d.m_fire + d.m_frost + d.m_lightning + d.m_poison + d.m_spirit;
+        m_health -= hit.Physical(m_damageModifiers) + d.m_fire + d.m_frost + d.m_lightning + d.m_poison + d.m_spirit;
         if (IsDead() && !(this is Player)) Destroy(gameObject);
     }
 

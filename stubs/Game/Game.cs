@@ -39,8 +39,11 @@ public class ZoneSystem : MonoBehaviour
     private void OnDestroy() { if (instance == this) instance = null; }
 
     /// <summary>The top of the terrain under a point; 0 where there is none.</summary>
-    public float GetGroundHeight(Vector3 p) =>
-        Physics.Raycast(new Vector3(p.x, 1000f, p.z), Vector3.down, out var hit, 2000f, LayerMask.GetMask("terrain")) ? hit.point.y : 0f;
+    public float GetGroundHeight(Vector3 p) => TerrainUnder(p, out var hit) ? hit.point.y : 0f;
+
+    /// <summary>A ray straight down onto the terrain at the point's x and z.</summary>
+    internal static bool TerrainUnder(Vector3 p, out RaycastHit hit) =>
+        Physics.Raycast(new Vector3(p.x, 1000f, p.z), Vector3.down, out hit, 2000f, LayerMask.GetMask("terrain"));
 }
 
 /// <summary>The ground's own record of where it was cultivated.</summary>
@@ -50,8 +53,7 @@ public class Heightmap : MonoBehaviour
 
     /// <summary>The terrain whose top is under the point.</summary>
     public static Heightmap FindHeightmap(Vector3 point) =>
-        Physics.Raycast(new Vector3(point.x, 1000f, point.z), Vector3.down, out var hit, 2000f, LayerMask.GetMask("terrain"))
-            ? hit.collider.GetComponent<Heightmap>() : null;
+        ZoneSystem.TerrainUnder(point, out var hit) ? hit.collider.GetComponent<Heightmap>() : null;
 
     public bool IsCultivated(Vector3 point) =>
         m_cultivated.Any(c => new Vector2(point.x - c.at.x, point.z - c.at.z).magnitude <= c.radius);

@@ -47,6 +47,10 @@ public class HitData
     public Character GetAttacker() => m_attacker;
     public void SetAttacker(Character attacker) => m_attacker = attacker;
 
+    /// <summary>The plain, blunt, slash and pierce damage, each after its modifier.</summary>
+    internal float Physical(DamageModifiers m) =>
+        m_damage.m_damage + m_damage.m_blunt * Scale(m.m_blunt) + m_damage.m_slash * Scale(m.m_slash) + m_damage.m_pierce * Scale(m.m_pierce);
+
     internal static float Scale(DamageModifier m) => m switch
     {
         DamageModifier.Immune or DamageModifier.Ignore => 0f,
@@ -201,8 +205,7 @@ public class Destructible : MonoBehaviour
     public void Damage(HitData hit)
     {
         var d = hit.m_damage;
-        m_health -= d.m_damage + d.m_blunt * HitData.Scale(m_damages.m_blunt) + d.m_slash * HitData.Scale(m_damages.m_slash)
-                    + d.m_pierce * HitData.Scale(m_damages.m_pierce) + hit.Tool(d.m_chop, m_damages.m_chop, m_minToolTier)
+        m_health -= hit.Physical(m_damages) + hit.Tool(d.m_chop, m_damages.m_chop, m_minToolTier)
                     + hit.Tool(d.m_pickaxe, m_damages.m_pickaxe, m_minToolTier);
         if (m_health <= 0) Destroy(gameObject);
     }
