@@ -25,11 +25,13 @@ namespace Tests
             using var game = Game();
             game.Key(KeyCode.F7);
             var look = Look(game);
-            Assert.Equal(new[] { "AutoVerk", "[Tasks]   [Settings]", "‹Gather plants ▾›" }, look.Take(3));
+            Assert.Equal(new[] { "AutoVerk", "[Tasks]   [Settings]", "‹Pick up items ▾›" }, look.Take(3));
+            Assert.Equal(new[] { "Pick up items", "Gather plants", "Plant a field" },
+                Object.FindObjectsByType<UnityEngine.UI.Dropdown>(FindObjectsSortMode.None).First().options.Select(o => o.text));
+            game.Choose("Gather plants");
+            look = Look(game);
             Assert.Contains("Radius   [20_]   metres around you", look);
             Assert.Contains("2 × Everything plantable · within 20 m", look);
-            Assert.Equal(new[] { "Gather plants", "Plant a field" },
-                Object.FindObjectsByType<UnityEngine.UI.Dropdown>(FindObjectsSortMode.None).First().options.Select(o => o.text));
             Assert.True(GUIManager.InputBlocked);
             game.Key(KeyCode.F7);
             Assert.Equal("(the window is closed)", game.Look());
@@ -66,6 +68,7 @@ namespace Tests
         {
             using var game = Game();
             game.Key(KeyCode.F7);
+            game.Choose("Gather plants");
             game.Click("Preview");
             Assert.Contains("<color=#4CE64C>2 plants</color>", Look(game));
             Assert.Contains("[Hide]   [Start gathering]", Look(game));
@@ -84,6 +87,7 @@ namespace Tests
         {
             using var game = Game();
             game.Key(KeyCode.F7);
+            game.Choose("Gather plants");
             game.Set("Radius", "abc");
             game.Click("Start gathering");
             Assert.Contains("radius must be a number, not 'abc'", Look(game));
@@ -111,6 +115,32 @@ namespace Tests
             Assert.NotSame(first, game.Mod.Runner.Root);
             Assert.Equal(RunState.Running, game.Mod.Runner.State);
             Assert.Contains("LastStart = gather plants= radius=20 loose=no", File.ReadAllText(Path.Combine(Paths.ConfigPath, "autoverk.cfg")));
+        }
+
+        [Fact]
+        public void PickUpItemsHasNoPreviewAndPicksUpTheKindSet()
+        {
+            using var game = Game();
+            game.Key(KeyCode.F7);
+            game.Choose("Pick up items");
+            game.Set("Item", "Wood");
+            Assert.Equal("[Start picking up]", Look(game)[^1]);
+            game.Click("Start picking up");
+            game.Wait(5);
+            Assert.Contains("[Info   :AutoVerk]   interact Wood → ok", game.Shown);
+            Assert.Contains("Picked up   1", Look(game));
+        }
+
+        [Fact]
+        public void ThePlantsDropDownNamesWhatIsRipeAndGathersItById()
+        {
+            using var game = Game();
+            game.Key(KeyCode.F7);
+            game.Choose("Gather plants");
+            game.Set("Plants", "Raspberries");
+            game.Click("Start gathering");
+            game.Wait(15);
+            Assert.Contains("Gathered   3: Raspberries 3", Look(game));
         }
 
         [Fact]
@@ -149,6 +179,10 @@ namespace Tests
             game.Click("Close");
             game.Key(KeyCode.F7);
             game.Drag(-100, -50);
+            game.Wait(1);
+            game.Choose("Gather plants");
+            var moved = Panel();
+            Assert.Equal(new Vector2(-120, -150), moved.anchoredPosition + moved.sizeDelta / 2);
             game.Key(KeyCode.F7);
 
             game.Unload();
@@ -182,7 +216,8 @@ namespace Tests
             using var game = Game();
             var form = new SkillForm();
             form.Refresh();
-            Assert.Equal("gather", form.Skill.Id);
+            Assert.Equal("collect", form.Skill.Id);
+            form.Select(1);
             var radius = form.Skill.Params.Single(p => p.Name == "radius");
             Assert.Equal("20", form.Value(radius));
             form.Set(radius, "");
@@ -192,9 +227,9 @@ namespace Tests
             Assert.Null(form.Create(out var error));
             Assert.Equal("radius must be a number, not 'x'", error);
 
-            form.Select(1);
+            form.Select(2);
             Assert.Equal("plant", form.Skill.Id);
-            form.Select(0);
+            form.Select(1);
             Assert.Equal("x", form.Value(radius));
 
             form.Restore("move_to ahead=3");

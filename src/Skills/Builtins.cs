@@ -96,7 +96,6 @@ namespace AutoVerk.Skills
                         .Shows("Item", unit: _ => "or one kind only"),
                 },
                 Create = a => new Collect(a.Number("radius"), a.Item("item")),
-                ForDevelopers = true
             });
 
             Registry.Register(new SkillInfo

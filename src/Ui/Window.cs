@@ -412,7 +412,9 @@ internal sealed class Window
         }
 
         float buttonWidth = (contentWidth - 12f) / 2f;
-        SetText(_preview, v.Previewing ? "Hide" : info?.PreviewText ?? "Preview");
+        // A hidden button's label can't be found: a skill without a preview leaves it as it is.
+        if (_preview.activeSelf)
+            SetText(_preview, v.Previewing ? "Hide" : info?.PreviewText ?? "Preview");
         SetText(_start, info?.StartText ?? "Start");
         Style(_start, true);
         Put(_preview, Pad, y, buttonWidth, ButtonHeight);
@@ -856,23 +858,22 @@ internal sealed class Window
     private void Resize(Vector2 size, bool compact)
     {
         var rt = _panel.transform as RectTransform;
+        // Save the spot the normal window was dragged to before it is resized or moves under the
+        // minimap. RememberCorner does nothing while compact, so the minimap spot never becomes
+        // _corner.
+        RememberCorner();
         // The corner is the panel's top right, relative to the canvas's top right. Fitting a size
         // puts the centre at corner - size / 2.
         var anchor = compact ? RunCorner() : _corner;   // the small panel's own place, under the minimap
 
-        // Same look and size: the window is only put back when its centre has moved a unit or more
-        // from where the corner puts it.
+        // Same look and size: the compact panel is only put back when its centre has moved a unit
+        // or more from where the corner puts it.
         if (compact == _compact && rt.sizeDelta == size)
         {
             // The look has not changed: leave the window where it is unless it is out of place.
             if ((rt.anchoredPosition + size / 2f - anchor).sqrMagnitude < 1f)
                 return;
         }
-
-        // Save the normal window's spot before it moves under the minimap. RememberCorner does
-        // nothing while compact, so the minimap spot never becomes _corner.
-        if (compact && !_compact)
-            RememberCorner();
 
         _compact = compact;
         rt.sizeDelta = size;

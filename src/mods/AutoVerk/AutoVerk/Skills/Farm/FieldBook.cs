@@ -538,7 +538,6 @@ namespace AutoVerk.Skills.Farm
                 .Select(Yield)
                 .Distinct()
                 .OrderBy(x => x)
-                .Select(Senses.ItemName)
                 .ToList();
         }
 
