@@ -68,6 +68,20 @@ namespace Tests
         }
 
         [Fact]
+        public void MineBreaksOnePartOfABigRockAtATime()
+        {
+            using var game = Game();
+            game.Player.transform.position = new Vector3(5, 0, -6.4f);
+            Run(game, "equip item=PickaxeAntler", 0.5);
+            var rock = Find<MineRock5>("___rock_large");
+            Assert.Equal("ok", Run(game, "mine", 6));
+            Assert.Contains(game.Shown, l => l.StartsWith("[Info   :AutoVerk] mine Large rock → ok"));
+            Assert.Equal(new[] { "part1", "part3" }, rock.GetComponentsInChildren<Collider>().Select(c => c.name));
+            Assert.Equal("ok", Run(game, "mine", 6));
+            Assert.Single(rock.GetComponentsInChildren<Collider>());
+        }
+
+        [Fact]
         public void MineWithSomethingInTheWayEndsMissed()
         {
             using var game = Game();

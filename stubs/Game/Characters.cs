@@ -97,7 +97,7 @@ public class Humanoid : Character
         var origin = (joint != null ? joint : body).position + Vector3.up * attack.m_attackHeight + body.right * attack.m_attackOffset;
         var local = body.InverseTransformDirection(dir);
         var mask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "piece_nonsolid", "terrain", "vehicle", "character");
-        var struck = new List<GameObject>();
+        var struck = new Dictionary<GameObject, Vector3>();   // each thing reached, and where a ray first landed on it
         for (var a = -attack.m_attackAngle / 2; a <= attack.m_attackAngle / 2; a += 4f)
         {
             var turn = attack.m_attackType == Attack.AttackType.Vertical ? Quaternion.Euler(a, 0, 0)
@@ -112,13 +112,13 @@ public class Humanoid : Character
                 var point = hit.point == Vector3.zero ? hit.collider.ClosestPoint(origin) : hit.point;
                 if (attack.m_attackAngle < 180f && Vector3.Dot(point - origin, dir) <= 0f) continue;
                 var target = Projectile.FindHitObject(hit.collider);
-                if (!struck.Contains(target)) struck.Add(target);
+                struck.TryAdd(target, point);
                 break;
             }
         }
-        foreach (var target in struck)
+        foreach (var (target, point) in struck)
         {
-            var hit = new HitData { m_damage = item.GetDamage(), m_toolTier = item.m_shared.m_toolTier, m_dir = dir, m_point = target.transform.position };
+            var hit = new HitData { m_damage = item.GetDamage(), m_toolTier = item.m_shared.m_toolTier, m_dir = dir, m_point = point };
             hit.SetAttacker(this);
             var character = target.GetComponent<Character>();
             if (character != null && character != this) character.Damage(hit);

@@ -227,18 +227,28 @@ public class MineRock : MonoBehaviour
     }
 }
 
+/// <summary>A big rock that breaks part by part: its parts are child colliders, each with this health.</summary>
 public class MineRock5 : MonoBehaviour
 {
     public string m_name = "";
-    public float m_health = 80f;
+    public float m_health = 30f;
     public int m_minToolTier;
     public HitData.DamageModifiers m_damageModifiers;
+    private Dictionary<Collider, float> m_partHealth;
 
+    /// <summary>Wears down the part the hit landed on; a part at 0 is switched off, and the rock goes with its last part.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit)
     {
-        m_health -= hit.Tool(hit.m_damage.m_pickaxe, m_damageModifiers.m_pickaxe, m_minToolTier);
-        if (m_health <= 0) Destroy(gameObject);
+        var parts = GetComponentsInChildren<Collider>();
+        if (parts.Length == 0) return;
+        var part = parts.OrderBy(c => Vector3.Distance(c.ClosestPoint(hit.m_point), hit.m_point)).First();
+        m_partHealth ??= new Dictionary<Collider, float>();
+        var health = m_partHealth[part] = m_partHealth.GetValueOrDefault(part, m_health)
+            - hit.Tool(hit.m_damage.m_pickaxe, m_damageModifiers.m_pickaxe, m_minToolTier);
+        if (health > 0) return;
+        part.gameObject.SetActive(false);
+        if (parts.Length == 1) Destroy(gameObject);
     }
 }
 

@@ -1,6 +1,7 @@
 // Stand-in for the game Valheim's content and a world to play in, so the mod runs here: a small
-// catalog of prefabs (seeds and their sapling, the crop, berries, stones, wood, a rock, a tree, a
-// monster, the tools and weapons) and the scene around the player that the example and the tests use.
+// catalog of prefabs (seeds and their sapling, the crop, berries, stones, wood, a rock, a big rock of
+// three parts, a tree, a monster, the tools and weapons) and the scene around the player that the
+// example and the tests use.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -59,7 +60,8 @@ public static class World
     /// <summary>
     /// Straight ahead: the rock, the tree and the calm monster, each a step to the side of the line;
     /// off to the left the raspberry bushes with the alerted monster beside them; to the right the
-    /// ripe carrots and loose stone and wood; one stone where a small field from the start puts a spot.
+    /// ripe carrots and loose stone and wood; one stone where a small field from the start puts a spot;
+    /// behind on the right the big rock.
     /// </summary>
     private static void Layout()
     {
@@ -75,6 +77,7 @@ public static class World
         Spawn("Pickable_Stone", new Vector3(5, 0, -3));
         Spawn("Pickable_Branch", new Vector3(3, 0, -4));
         Spawn("Wood", new Vector3(-3, 0, -3));
+        Spawn("___rock_large", new Vector3(5, 0, -8));
     }
 
     private static Player MakePlayer(ObjectDB db)
@@ -172,6 +175,16 @@ public static class World
         var rock = Thing("rock1", "static_solid", new Vector3(1.4f, 1.2f, 1.4f), new Vector3(0, 0.6f, 0)).AddComponent<MineRock>();
         rock.m_name = "$rock";
         Thing("Beech1", "Default", new Vector3(0.6f, 4, 0.6f), new Vector3(0, 2, 0)).AddComponent<TreeBase>();
+        var bigRock = Thing("___rock_large", "static_solid").AddComponent<MineRock5>();
+        for (var i = -1; i <= 1; i++)
+        {
+            var part = new GameObject("part" + (i + 2)) { layer = bigRock.gameObject.layer };
+            part.transform.SetParent(bigRock.transform, false);
+            part.transform.localPosition = new Vector3(i * 1.3f, 0, 0);
+            var box = part.AddComponent<BoxCollider>();
+            box.size = new Vector3(1.2f, 1.6f, 1.2f);
+            box.center = new Vector3(0, 0.8f, 0);
+        }
 
         var monster = Thing("Greyling", "character", Vector3.zero);
         var body = monster.AddComponent<CapsuleCollider>();
@@ -183,7 +196,7 @@ public static class World
         monster.AddComponent<MonsterAI>();
 
         scene.m_prefabs.AddRange(db.m_items.Concat(new[] { sapling, crop, cultivate, floor }));
-        scene.m_prefabs.AddRange(new[] { "RaspberryBush", "Pickable_Stone", "Pickable_Branch", "rock1", "Beech1", "Greyling" }
+        scene.m_prefabs.AddRange(new[] { "RaspberryBush", "Pickable_Stone", "Pickable_Branch", "rock1", "___rock_large", "Beech1", "Greyling" }
             .Select(n => Assets[n]));
     }
 
