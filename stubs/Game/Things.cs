@@ -242,7 +242,7 @@ public class MineRock5 : MonoBehaviour
     {
         var parts = GetComponentsInChildren<Collider>();
         if (parts.Length == 0) return;
-        var part = parts.OrderBy(c => Vector3.Distance(c.ClosestPoint(hit.m_point), hit.m_point)).First();
+        var part = parts.MinBy(c => Vector3.Distance(c.ClosestPoint(hit.m_point), hit.m_point));
         m_partHealth ??= new Dictionary<Collider, float>();
         var health = m_partHealth[part] = m_partHealth.GetValueOrDefault(part, m_health)
             - hit.Tool(hit.m_damage.m_pickaxe, m_damageModifiers.m_pickaxe, m_minToolTier);
