@@ -52,10 +52,14 @@ namespace AutoVerk.Skills.Farm
                 // The name is stored now because the report needs it after the rock is gone.
                 _names[part] = name;
 
-                // Checked on every pass, since a pickaxe can leave the inventory between rocks.
+                // Checked on every pass, since a pickaxe can leave the inventory between rocks; the
+                // count broken so far still goes in the report.
                 if (Senses.Pickaxe() == null)
+                {
+                    Summarize(broken);
                     yield return Fail("no_tool", "no pickaxe in the inventory to break the " + name + "; take one, or uncheck " +
                         "rocks");
+                }
 
                 Status = $"breaking {name}, {broken} broken";
                 yield return Try(new BreakRock(rock, part));
