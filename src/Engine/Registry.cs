@@ -1,262 +1,88 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
-using System.Text;
 
 namespace AutoVerk.Engine
 {
-    /// <summary>One value a skill is started with.</summary>
-    public sealed class Param
+    /// <summary>Every skill the mod knows, for /autoverk, the panel and the HUD.</summary>
+    public static class Registry
     {
-        public string Name { get; private set; }
-        public ParamKind Kind { get; private set; }
-        public string Description { get; private set; }
+        private static readonly Dictionary<string, SkillInfo> ById = new Dictionary<string, SkillInfo>();
+        private static readonly List<Reflex> ReflexList = new List<Reflex>();
 
-        public string Default { get; private set; }
-        /// <summary>
-        /// Bool parameters always have a default, so they are never required. A Choice with no
-        /// options has none, so it is.
-        /// </summary>
-        public bool Required => Default == null;
-
-        public System.Func<IEnumerable<string>> Suggestions { get; private set; }
-        public string EmptyText { get; private set; }
-        public string Label { get; private set; }
-        public string Section { get; private set; }
-        public System.Func<FormValues, string> Hint { get; private set; }
-        public System.Func<FormValues, string> Note { get; private set; }
-        public System.Func<FormValues, bool> Shown { get; private set; }
-        public System.Func<string, string> Names { get; private set; }
-
-        public Param WithSuggestions(System.Func<IEnumerable<string>> suggestions, string emptyText = null)
+        /// <summary>A skill that is not here cannot be run.</summary>
+        public static void Register(SkillInfo info)
         {
-            Suggestions = suggestions;
-            EmptyText = emptyText;
-            return this;
+            // Throws before storing anything, so a bad SkillInfo leaves the registry unchanged.
+            // Registering an Id that is already present replaces the earlier skill.
+            if (string.IsNullOrEmpty(info.Id) || info.Create == null)
+                throw new ArgumentException("a skill needs an Id and Create");
+            ById[info.Id] = info;
         }
 
-        public Param Shows(string label, string section = null, System.Func<FormValues, string> unit = null)
+        public static void Register(Reflex reflex)
         {
-            Label = label;
-            Section = section;
-            Hint = unit;
-            return this;
+            // Only one reflex per Id is kept: re-registering drops the old one and moves the new
+            // one to the end, which is last in check order.
+            ReflexList.RemoveAll(r => r.Id == reflex.Id);
+            ReflexList.Add(reflex);
         }
 
-        public Param WithNote(System.Func<FormValues, string> note) { Note = note; return this; }
-
-        public Param ShownWhen(System.Func<FormValues, bool> shown) { Shown = shown; return this; }
-
-        public Param WithNames(System.Func<string, string> names) { Names = names; return this; }
-
-        public ParamButton Button { get; private set; }
-
-        public Param WithButton(string label, System.Func<FormValues, string> press,
-            System.Func<FormValues, bool> shown = null, bool confirm = false, bool clears = false)
+        public static void Unregister(string id)
         {
-            Button = new ParamButton { Label = label, Press = press, Shown = shown, Confirm = confirm, Clears = clears };
-            return this;
+            ById.Remove(id);
+            // One id removes both a skill and a reflex with that name.
+            ReflexList.RemoveAll(r => r.Id == id);
         }
 
-        public IReadOnlyList<string> Options { get; private set; } = Array.Empty<string>();
+        public static SkillInfo Find(string id)
+            => id != null && ById.TryGetValue(id, out var info) ? info : null;
 
         /// <summary>
-        /// Formatted with the invariant culture so that Args.Number and FormValues.Number parse it
-        /// back the same way.
+        /// Developer skills stay out of the listings here but are still found by Find and so can
+        /// still be run.
         /// </summary>
-        public static Param Number(string name, string description, double? fallback = null) => new Param
-        {
-            Name = name, Kind = ParamKind.Number, Description = description,
-            Default = fallback?.ToString(CultureInfo.InvariantCulture),
-        };
-
-        public static Param Text(string name, string description, string fallback = null) => new Param
-        {
-            Name = name, Kind = ParamKind.Text, Description = description, Default = fallback,
-        };
-
-        public static Param Bool(string name, string description, bool fallback = false) => new Param
-        {
-            Name = name, Kind = ParamKind.Bool, Description = description, Default = fallback ? "yes" : "no",
-        };
-
-        public static Param Item(string name, string description, string fallback = null) => new Param
-        {
-            Name = name, Kind = ParamKind.Item, Description = description, Default = fallback,
-        };
-
+        public static IEnumerable<SkillInfo> Skills => AllSkills.Where(s => !s.ForDevelopers);
+        public static IEnumerable<SkillInfo> AllSkills => ById.Values.OrderBy(s => s.Id);
+        public static IReadOnlyList<Reflex> Reflexes => ReflexList;
         /// <summary>
-        /// The first option is the default.
+        /// ToList takes a copy, so a Register or Unregister after this call does not change the
+        /// list already handed out.
         /// </summary>
-        public static Param Choice(string name, string description, params string[] options) => new Param
+        public static IEnumerable<Reflex> EnabledReflexes => ReflexList.Where(r => r.Enabled).ToList();
+
+        /// <summary>Builds a skill from a parsed line, or says why it cannot.</summary>
+        public static Skill FromLine(string line, out string error)
         {
-            Name = name, Kind = ParamKind.Choice, Description = description, Default = options.FirstOrDefault(), Options = options,
-        };
+            var args = ArgsFromLine(line, out var info, out error);
+            if (args == null) return null;
+            // Create may return null, and then null is passed on without Info.
+            var skill = info.Create(args);
+            if (skill != null) skill.Info = info;
+            return skill;
+        }
 
-        /// <summary>
-        /// Reads "name=&lt;kind&gt;" for a required parameter and "[name=default]" for an optional
-        /// one.
-        /// </summary>
-        public override string ToString() => Required ? $"{Name}=<{Kind.ToString().ToLowerInvariant()}>" : $"[{Name}={Default}]";
-    }
-
-    /// <summary>Describes and builds one kind of skill — the form a skill is shown in and started from.</summary>
-    public sealed class SkillInfo
-    {
-        private string _title;
-        public string Title { get => _title ?? Id; set => _title = value; }
-
-        private string _doing;
-        public string Doing { get => _doing ?? Title; set => _doing = value; }
-        public string StopNote { get; set; }
-
-        public string StartText { get; set; } = "Start";
-        public string PreviewText { get; set; } = "Preview";
-        public string Id { get; set; }
-        public string Description { get; set; }
-        public List<Param> Params { get; } = new List<Param>();
-        public string Usage => string.Join(" ", new[] { Id }.Concat(Params.Select(p => p.ToString())));
-
-        public System.Func<FormValues, FormSummary> Summary { get; set; }
-        public System.Func<Args, Skill> Create { get; set; }
-        public System.Func<Args, string> Preview { get; set; }
-
-        public bool ForDevelopers { get; set; }
-    }
-
-    /// <summary>Validated, typed access to the parameters a skill was started with.</summary>
-    public sealed class Args
-    {
-        private readonly Dictionary<string, string> _values;
-
-        private Args(Dictionary<string, string> values) => _values = values;
-
-        public string Text(string name) => _values.TryGetValue(name, out var v) ? v : null;
-        public string Item(string name) => Text(name);
-        /// <summary>
-        /// Parses without checking, so it is only reliable on values Check has passed. An unknown
-        /// name gives null and throws.
-        /// </summary>
-        public float Number(string name) => float.Parse(Text(name), CultureInfo.InvariantCulture);
-        public bool Bool(string name) => IsYes(Text(name));
-
-        /// <summary>Checks supplied parameters against a skill's signature.</summary>
-        public static Args Check(SkillInfo info, IReadOnlyDictionary<string, string> given, out string error)
+        /// <summary>The panel's live reading of a line while it is being typed.</summary>
+        public static string PreviewLine(string line)
         {
-            error = null;
+            var args = ArgsFromLine(line, out var info, out var error);
+            if (args == null) return error;
+            return info.Preview != null ? info.Preview(args) : info.Id + " has no preview";
+        }
 
-            // Names are compared case-sensitively.
-            var unknown = given.Keys.Where(k => info.Params.All(p => p.Name != k)).ToList();
-            if (unknown.Count > 0)
+        private static Args ArgsFromLine(string line, out SkillInfo info, out string error)
+        {
+            info = null;
+            var name = Args.ParseLine(line, out var given, out error);
+            if (name == null) return null;
+            // A null name is treated as unknown.
+            info = Find(name);
+            if (info == null)
             {
-                error = $"unknown parameter {string.Join(", ", unknown)}; usage: {info.Usage}";
+                error = "no skill '" + name + "'; 'autoverk skills' lists them";
                 return null;
             }
-
-            var values = new Dictionary<string, string>();
-            foreach (var param in info.Params)
-            {
-                // A given value, even an empty one, always overrides the default.
-                if (!given.TryGetValue(param.Name, out var text))
-                    text = param.Default;
-                if (text == null)
-                {
-                    error = $"{param.Name} is required; usage: {info.Usage}";
-                    return null;
-                }
-
-                // Text and Item values are accepted as they are.
-                if (param.Kind == ParamKind.Number && !float.TryParse(text,
-                        NumberStyles.Float, CultureInfo.InvariantCulture, out _))
-                    error = $"{param.Name} must be a number, not '{text}'";
-                else if (param.Kind == ParamKind.Bool && !IsYes(text) && !IsNo(text))
-                    error = $"{param.Name} must be yes or no, not '{text}'";
-                else if (param.Kind == ParamKind.Choice && !param.Options.Contains(text))
-                    error = $"{param.Name} must be one of {string.Join(", ", param.Options)}";
-
-                // Stops at the first bad parameter, in declaration order.
-                if (error != null)
-                    return null;
-
-                values[param.Name] = text;
-            }
-
-            return new Args(values);
+            return Args.Check(info, given, out error);
         }
-
-        /// <summary>Splits a console line into a skill id and its key=value parameters.</summary>
-        public static string ParseLine(string line, out Dictionary<string, string> values, out string error)
-        {
-            values = new Dictionary<string, string>();
-            error = null;
-
-            var tokens = Split(line ?? "");
-            if (tokens.Count == 0)
-            {
-                error = "no skill given";
-                return null;
-            }
-
-            foreach (var token in tokens.Skip(1))
-            {
-                var eq = token.IndexOf('=');
-                // Rejects tokens without '=' and those with an empty name, such as "=5". An empty
-                // value is allowed.
-                if (eq <= 0)
-                {
-                    error = $"'{token}' isn't name=value";
-                    return null;
-                }
-                // Splits at the first '=', so "a=b=c" sets a to "b=c". A repeated name keeps its
-                // last value.
-                values[token.Substring(0, eq)] = token.Substring(eq + 1);
-            }
-            return tokens[0];
-        }
-
-        /// <summary>
-        /// Words, with double quotes keeping spaces together — a title can contain spaces.
-        /// </summary>
-        private static List<string> Split(string line)
-        {
-            var tokens = new List<string>();
-            var current = new StringBuilder();
-            var quoted = false;
-            // Marks that a token has begun, so a bare pair of quotes still yields an empty token.
-            var cursor = false;
-
-            foreach (var c in line)
-            {
-                // Quotes toggle anywhere in a word and are dropped: title="big rock" gives
-                // title=big rock. An unclosed quote runs to the end of the line.
-                if (c == '"')
-                {
-                    quoted = !quoted;
-                    cursor = true;
-                }
-                else if (char.IsWhiteSpace(c) && !quoted)
-                {
-                    if (cursor)
-                        tokens.Add(current.ToString());
-                    current.Clear();
-                    cursor = false;
-                }
-                else
-                {
-                    current.Append(c);
-                    cursor = true;
-                }
-            }
-            if (cursor)
-                tokens.Add(current.ToString());
-            return tokens;
-        }
-
-        /// <summary>
-        /// Case-sensitive: "Yes" is neither yes nor no.
-        /// </summary>
-        internal static bool IsYes(string v) => v == "yes" || v == "true" || v == "1";
-        internal static bool IsNo(string v) => v == "no" || v == "false" || v == "0";
     }
 }
