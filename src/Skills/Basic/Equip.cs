@@ -23,17 +23,17 @@ namespace AutoVerk.Skills.Basic
         public Equip(ItemDrop.ItemData item)
         {
             _item = item;
-            _id = AutoVerk.Game.Senses.ItemId(item);
+            _id = Senses.ItemId(item);
         }
 
         protected override Result Begin()
         {
-            Player player = AutoVerk.Game.Senses.Player;
+            Player player = Senses.Player;
             // The item given at construction may have been moved, dropped or used up since. If the
             // inventory no longer holds it, it is looked up again by id.
             if (_item == null || !player.GetInventory().ContainsItem(_item))
             {
-                _item = AutoVerk.Game.Senses.FindItem(_id);
+                _item = Senses.FindItem(_id);
             }
             if (_item == null)
             {
@@ -49,7 +49,7 @@ namespace AutoVerk.Skills.Basic
 
         protected override Result Tick()
         {
-            Player player = AutoVerk.Game.Senses.Player;
+            Player player = Senses.Player;
             if (player.IsItemEquiped(_item))
             {
                 return Result.Success;

@@ -53,11 +53,11 @@ namespace AutoVerk.Skills.Basic
                 return Result.Fail("gone", _name + " is gone");
             }
 
-            Player player = AutoVerk.Game.Senses.Player;
+            Player player = Senses.Player;
             // Reach is measured from the eye to the nearest point of the target, so a large object
             // can be in reach by its edge while its centre is farther away.
-            float near = AutoVerk.Game.Senses.EyeDistance(
-                AutoVerk.Game.Senses.NearestPoint(_target, player.m_eye.position));
+            float near = Senses.EyeDistance(
+                Senses.NearestPoint(_target, player.m_eye.position));
             if (near > player.m_maxInteractDistance)
             {
                 return Result.Fail("too_far",
@@ -87,7 +87,7 @@ namespace AutoVerk.Skills.Basic
             if (!_pressed)
             {
                 // Aim at where the thing is, so that the hand can reach it.
-                Body.LookAt(AutoVerk.Game.Senses.Center(_target), false);
+                Body.LookAt(Senses.Center(_target), false);
                 // Use is sent exactly once per run. After this, Tick only watches for the target
                 // to vanish.
                 Body.Use(_target.gameObject);

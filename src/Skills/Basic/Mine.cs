@@ -82,8 +82,8 @@ namespace AutoVerk.Skills.Basic
                 return Result.Fail("gone", _name + " is gone");
             }
 
-            ItemDrop.ItemData tool = AutoVerk.Game.Senses.InHand();
-            if (!AutoVerk.Game.Senses.IsPickaxe(tool))
+            ItemDrop.ItemData tool = Senses.InHand();
+            if (!Senses.IsPickaxe(tool))
             {
                 return Result.Fail("no_tool", "no pickaxe in hand");
             }
@@ -92,7 +92,7 @@ namespace AutoVerk.Skills.Basic
             {
                 return Result.Fail("no_tool",
                     string.Format("the {0} can't break {1}, it needs tier {2}",
-                        AutoVerk.Game.Senses.ItemId(tool), _name, tier));
+                        Senses.ItemId(tool), _name, tier));
             }
 
             // HitCounter is static, so only one rock is counted at a time. Start also resets Hits
@@ -105,7 +105,7 @@ namespace AutoVerk.Skills.Basic
 
         protected override Result Tick()
         {
-            Player player = AutoVerk.Game.Senses.Player;
+            Player player = Senses.Player;
 
             if (_swinging)
             {
@@ -145,8 +145,8 @@ namespace AutoVerk.Skills.Basic
                 return Result.Success;
             }
 
-            ItemDrop.ItemData tool2 = AutoVerk.Game.Senses.InHand();
-            if (!AutoVerk.Game.Senses.IsPickaxe(tool2))
+            ItemDrop.ItemData tool2 = Senses.InHand();
+            if (!Senses.IsPickaxe(tool2))
             {
                 return Result.Fail("no_tool", "the pickaxe is no longer in hand");
             }

@@ -84,9 +84,9 @@ namespace AutoVerk.Skills.Basic
                 return Result.Fail("gone", _name + " is gone");
             }
 
-            Player player = AutoVerk.Game.Senses.Player;
+            Player player = Senses.Player;
             // Height is ignored, so a point straight above or below the player counts as reached.
-            float left = AutoVerk.Game.Senses.FlatDistance(player.transform.position, Destination);
+            float left = Senses.FlatDistance(player.transform.position, Destination);
 
             if (left <= _stopAt)
             {

@@ -42,7 +42,7 @@ namespace AutoVerk.Skills.Farm
             const float headHeight = 1.5f;
 
             // Liquid is checked first. Nothing else is reported for a spot under water.
-            if (AutoVerk.Game.Senses.UnderLiquid(pos))
+            if (Senses.UnderLiquid(pos))
             {
                 on = null;
                 what = "water";
@@ -131,7 +131,7 @@ namespace AutoVerk.Skills.Farm
         /// <summary>The cultivator in the inventory, whatever the game is currently holding.</summary>
         public static ItemDrop.ItemData FindCultivator()
         {
-            foreach (ItemDrop.ItemData item in AutoVerk.Game.Senses.Player.GetInventory().GetAllItems())
+            foreach (ItemDrop.ItemData item in Senses.Player.GetInventory().GetAllItems())
             {
                 // Null-conditional access makes an item with no shared data or no build menu get
                 // skipped.
