@@ -334,17 +334,16 @@ namespace AutoVerk
                     {
                         // The lambdas capture this reflex and its entry. SetOn writes both, so a
                         // change takes hold now and survives a restart.
-                        var mine = reflex;
                         // Every registered reflex has an entry here, because
                         // ApplyInterruptionSettings bound them all just above.
-                        var entry = _interruptions[mine.Id];
+                        var entry = _interruptions[reflex.Id];
                         view.Settings.Add(new Window.Setting
                         {
-                            Id = mine.Id,
+                            Id = reflex.Id,
                             Section = "Interruptions",
-                            Label = mine.Description,
+                            Label = reflex.Description,
                             On = () => entry.Value,
-                            SetOn = on => mine.Enabled = entry.Value = on,
+                            SetOn = on => reflex.Enabled = entry.Value = on,
                         });
                     }
                     // This writes the config and the movement static together, as at load.

@@ -448,10 +448,8 @@ internal sealed class Window
 
         var gui = GUIManager.Instance;
         var parent = _params.transform;
-        foreach (var param in info.Params)
+        foreach (var p in info.Params)
         {
-            var p = param;
-
             // Into the shared section or a new one (rows of a section are grouped already).
             var section = _sections.LastOrDefault();
             // A section changes whenever a param's section differs from the one before, so params
@@ -494,23 +492,22 @@ internal sealed class Window
 
             if (p.Button != null)
             {
-                var button = row;   // the click's state belongs to this row alone
                 row.Button = Button(parent, p.Button.Label, () =>
                 {
                     string value = _form.Value(p);
                     // A confirming button needs two presses for the same value: the first arms it,
                     // the second fires Press and disarms it. Others fire at once.
-                    if (p.Button.Confirm && button.ArmedFor != value)
-                        button.ArmedFor = value;   // the first press switches it to Really?
+                    if (p.Button.Confirm && row.ArmedFor != value)
+                        row.ArmedFor = value;   // the first press switches it to Really?
                     else
                     {
-                        button.ArmedFor = null;
+                        row.ArmedFor = null;
                         _actions.Press?.Invoke(p);
                     }
                     // Relayout so the label turns to "Really …?" or back.
                     _actions.Changed?.Invoke();
                 });
-                button.Button.GetComponentInChildren<Text>().fontSize = 15;
+                row.Button.GetComponentInChildren<Text>().fontSize = 15;
             }
 
             row.Note = Label(parent, "", 14, Grey);
@@ -599,9 +596,8 @@ internal sealed class Window
                 if (child != _settingsNote.transform)
                     UnityEngine.Object.Destroy(child.gameObject);
             _settingRows.Clear();
-            foreach (var s in v.Settings)
+            foreach (var setting in v.Settings)
             {
-                var setting = s;
                 if (setting.Section != null
                     && setting.Section != _settingRows.LastOrDefault().Item1?.Section)
                     _settingRows.Add((null, Label(_settingsGroup.transform, Spaced(setting.Section), 13,
