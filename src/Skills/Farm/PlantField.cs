@@ -69,8 +69,8 @@ namespace AutoVerk.Skills.Farm
             if (field == null) { yield return Fail(failure.Code, failure.Detail); yield break; }
 
             string seed = field.Seed;
-            var crop = SpotProbe.FindCultivator();
-            if (crop == null) { yield return Fail("no_tool", "no Cultivator in the inventory"); yield break; }
+            var cultivator = SpotProbe.FindCultivator();
+            if (cultivator == null) { yield return Fail("no_tool", "no Cultivator in the inventory"); yield break; }
             if (Senses.Count(seed) == 0) { yield return Fail("no_materials", "no " + seed + " in the inventory"); yield break; }
 
             // A new field is saved only after the tool and seed checks pass, so nothing is saved
@@ -156,9 +156,9 @@ namespace AutoVerk.Skills.Farm
 
                 string action = state == SpotState.Empty ? "tilling " + where : "sowing " + where;
                 Status = "taking out the Cultivator for " + where;
-                yield return Do(new Equip(crop));
+                yield return Do(new Equip(cultivator));
                 // Rests when there isn't enough stamina for one cultivator swing.
-                if (!Senses.Player.HaveStamina(crop.m_shared.m_attack.m_attackStamina))
+                if (!Senses.Player.HaveStamina(cultivator.m_shared.m_attack.m_attackStamina))
                     yield return Try(new Rest());
 
                 // The player stands behind the spot, against its path direction, scaled by
@@ -188,7 +188,7 @@ namespace AutoVerk.Skills.Farm
                 Piece piece = state == SpotState.Empty
                     ? SpotProbe.CultivatePiece(Senses.BuildPieces())
                     : SpotProbe.SaplingPiece(Senses.BuildPieces(), plant);
-                if (piece == null) { yield return Fail("no_tool", "the " + Senses.ItemId(crop) + " can't plant " + seed); yield break; }
+                if (piece == null) { yield return Fail("no_tool", "the " + Senses.ItemId(cultivator) + " can't plant " + seed); yield break; }
 
                 Status = action;
                 yield return Try(new Place(piece, pos));
@@ -219,14 +219,14 @@ namespace AutoVerk.Skills.Farm
         {
             // Found over again rather than counted as it goes: the player could have tilled
             // or put down a sapling by hand in between, and that's worth noticing too.
-            int planted_now = 0;
+            int plantedNow = 0;
             Markers.Hide();
             foreach (Spot spot in field.Spots())
             {
                 Vector3 at = Fields.Ground(field, spot);
                 if (SpotProbe.Probe(at, (float)field.Spacing, plant, out Component _, out string _) == SpotState.Planted)
                 {
-                    planted_now++;
+                    plantedNow++;
                 }
                 else if (_skipped.ContainsKey(spot.Index))
                 {
@@ -237,17 +237,17 @@ namespace AutoVerk.Skills.Farm
             ClearFacts();
             // "just now" shows only when some spots were already planted. For example, 12 planted
             // now with 8 this run gives "12 of 20 spots, 8 just now".
-            SetFact("Planted", planted_now + " of " + field.Count + " spots" +
-                (planted < planted_now ? ", " + planted + " just now" : ""));
+            SetFact("Planted", plantedNow + " of " + field.Count + " spots" +
+                (planted < plantedNow ? ", " + planted + " just now" : ""));
             if (_skipped.Count > 0) SetFact("Skipped", SkippedText());
             if (rocks != null) SetFact("Rocks", rocks);
 
             string seed = Senses.ItemName(field.Seed);
             Headline = outOfSeeds ? "Stopped: out of " + seed.ToLowerInvariant()
-                : planted_now == field.Count ? "Field planted" : null;
+                : plantedNow == field.Count ? "Field planted" : null;
             Advice = _skipped.Count > 0 ? "Skipped spots are marked in the world." : null;
             // With every spot planted there is nothing left to fill, so no again line.
-            if (planted_now == field.Count) AgainLine = null;
+            if (plantedNow == field.Count) AgainLine = null;
 
             Report = string.Join(" · ", new[] { Headline }.Where(h => h != null)
                 .Concat(Facts.Select(f => f.Key + ": " + f.Value)));
@@ -291,17 +291,17 @@ namespace AutoVerk.Skills.Farm
                 if (field == null) return new FormSummary { Text = existing, Warning = "There's no such field in this world" };
                 seed = field.Seed;
                 count = field.Count;
-                PlantData of = PlantData.ForSeed(seed);
-                shape = "Fill up " + field.Name + " · " + count + " × " + (of != null ? Senses.ItemName(of.Crop) : seed);
+                PlantData plant = PlantData.ForSeed(seed);
+                shape = "Fill up " + field.Name + " · " + count + " × " + (plant != null ? Senses.ItemName(plant.Crop) : seed);
             }
             else
             {
                 seed = v.Item("seed");
                 // A missing count reads as 0.
                 count = (int)v.Number("count").GetValueOrDefault();
-                PlantData of = PlantData.ForSeed(seed);
+                PlantData plant = PlantData.ForSeed(seed);
                 int? rows = Rows(v);
-                shape = count + " × " + (of != null ? Senses.ItemName(of.Crop) : "?") +
+                shape = count + " × " + (plant != null ? Senses.ItemName(plant.Crop) : "?") +
                     (rows != null ? " · " + rows + " " + v.Text("layout") + " row" + (rows == 1 ? "" : "s") : "") +
                     " · new field";
             }
@@ -382,8 +382,8 @@ namespace AutoVerk.Skills.Farm
             // The line is capped at the count the same way as in Rows, so the form's row count
             // matches the layout.
             Field laid = Fields.LayOut(book.NextName(plant.Crop), plant, _count, Math.Min(_line, _count), _staggered);
-            string overlap = laid.Validate();
-            if (overlap != null) { failure = Result.Fail("refused", overlap); return null; }
+            string invalid = laid.Validate();
+            if (invalid != null) { failure = Result.Fail("refused", invalid); return null; }
 
             return laid;
         }
@@ -416,13 +416,13 @@ namespace AutoVerk.Skills.Farm
                 Vector3 at = Fields.Ground(field, spot);
                 // Water, taken and blocked spots are recorded as skipped during the scan, even
                 // when they aren't the nearest.
-                SpotState state_ = SpotProbe.Probe(at, (float)field.Spacing, plant, out Component on_, out string also);
-                if (state_ == SpotState.Planted) continue;   // already planted
+                SpotState probed = SpotProbe.Probe(at, (float)field.Spacing, plant, out Component onSpot, out string what);
+                if (probed == SpotState.Planted) continue;   // already planted
 
-                if (state_ == SpotState.Water) { _skipped[spot.Index] = "in the water"; continue; }
-                if (state_ == SpotState.Taken || state_ == SpotState.Blocked)
+                if (probed == SpotState.Water) { _skipped[spot.Index] = "in the water"; continue; }
+                if (probed == SpotState.Taken || probed == SpotState.Blocked)
                 {
-                    _skipped[spot.Index] = also + " on it";
+                    _skipped[spot.Index] = what + " on it";
                     continue;
                 }
 
@@ -432,8 +432,8 @@ namespace AutoVerk.Skills.Farm
 
                 best = spot;
                 bestDistance = distance;
-                state = state_;
-                on = on_;
+                state = probed;
+                on = onSpot;
                 pos = at;
             }
             return best;
