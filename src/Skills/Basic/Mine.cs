@@ -124,7 +124,7 @@ namespace AutoVerk.Skills.Basic
 
                 // The swing may start a frame or more after it was asked for, so until it has been
                 // seen it gets a second; once seen, wait for it to end, up to the swing timeout.
-                if ((!_sawSwing && swung < 1.0) || (attacking && swung < SwingTimeout))
+                if ((!_sawSwing && swung < StartTimeout) || (attacking && swung < SwingTimeout))
                 {
                     return Result.Running;
                 }
@@ -145,12 +145,12 @@ namespace AutoVerk.Skills.Basic
                 return Result.Success;
             }
 
-            ItemDrop.ItemData tool2 = Senses.InHand();
-            if (!Senses.IsPickaxe(tool2))
+            ItemDrop.ItemData tool = Senses.InHand();
+            if (!Senses.IsPickaxe(tool))
             {
                 return Result.Fail("no_tool", "the pickaxe is no longer in hand");
             }
-            Attack attack = tool2.m_shared.m_attack;
+            Attack attack = tool.m_shared.m_attack;
 
             // _swings counts swings that were started. With the default 40, the 41st swing is
             // never begun.
