@@ -224,7 +224,7 @@ namespace AutoVerk.Engine
             var current = new StringBuilder();
             var quoted = false;
             // Marks that a token has begun, so a bare pair of quotes still yields an empty token.
-            var cursor = false;
+            var inToken = false;
 
             foreach (var c in line)
             {
@@ -233,22 +233,22 @@ namespace AutoVerk.Engine
                 if (c == '"')
                 {
                     quoted = !quoted;
-                    cursor = true;
+                    inToken = true;
                 }
                 else if (char.IsWhiteSpace(c) && !quoted)
                 {
-                    if (cursor)
+                    if (inToken)
                         tokens.Add(current.ToString());
                     current.Clear();
-                    cursor = false;
+                    inToken = false;
                 }
                 else
                 {
                     current.Append(c);
-                    cursor = true;
+                    inToken = true;
                 }
             }
-            if (cursor)
+            if (inToken)
                 tokens.Add(current.ToString());
             return tokens;
         }

@@ -47,17 +47,17 @@ namespace AutoVerk.Skills
             yield return Do(new Equip(pickaxe));
 
             Vector3 standing = Senses.Player.transform.position;
-            Vector3 acts = Rocks.NearestSurface(Rocks.Colliders(_rock, _part), standing);
+            Vector3 face = Rocks.NearestSurface(Rocks.Colliders(_rock, _part), standing);
 
             // Straight at the nearest face: asking for the rock's own position walks
             // to its middle, which on a big rock is deep inside it.
-            Vector3 from = standing - acts; from.y = 0;
+            Vector3 from = standing - face; from.y = 0;
             Result walk = Result.Success;
             // Within 0.9 m of the face on the ground it swings from where it stands, and walk
             // stays Success so the too_far check below can't blame a walk that never happened.
             if (from.magnitude > 0.9f)
             {
-                yield return Try(new MoveTo(acts + from.normalized * StandOff, 0.35f, name: name));
+                yield return Try(new MoveTo(face + from.normalized * StandOff, 0.35f, name: name));
                 walk = Last;
             }
 

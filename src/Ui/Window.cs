@@ -382,9 +382,9 @@ internal sealed class Window
             (_warning, summary?.Warning),
             (_found, v.PreviewText),
         };
-        var any_line = lines.Any(l => !string.IsNullOrEmpty(l.Value));
-        _summaryBox.gameObject.SetActive(any_line);
-        if (any_line)
+        var anyLine = lines.Any(l => !string.IsNullOrEmpty(l.Value));
+        _summaryBox.gameObject.SetActive(anyLine);
+        if (anyLine)
         {
             y -= 8f;
             const float inset = 10f;

@@ -35,22 +35,22 @@ namespace AutoVerk.Skills.Farm
         {
             // A null crop gives "fields". "bean" becomes "beans", and "Beans-1" and "beans-3"
             // already present give "beans-4".
-            var singular = (crop ?? "field").ToLowerInvariant();
-            if (!singular.EndsWith("s"))
-                singular += "s";
+            var plural = (crop ?? "field").ToLowerInvariant();
+            if (!plural.EndsWith("s"))
+                plural += "s";
             var n = 0;
             foreach (var f in Fields)
                 if (
-                    f.Name.StartsWith(singular + "-", StringComparison.OrdinalIgnoreCase)
+                    f.Name.StartsWith(plural + "-", StringComparison.OrdinalIgnoreCase)
                     && int.TryParse(
-                        f.Name.Substring(singular.Length + 1),
+                        f.Name.Substring(plural.Length + 1),
                         NumberStyles.None,
                         CultureInfo.InvariantCulture,
                         out var k
                     )
                 )
                     n = Math.Max(n, k);
-            return singular + "-" + (n + 1);
+            return plural + "-" + (n + 1);
         }
     }
 
@@ -137,19 +137,19 @@ namespace AutoVerk.Skills.Farm
         // so you stand where row one is.
         public static Field LayOut(string name, PlantData plant, int count, int lineLength, bool staggered)
         {
-            var pos = Senses.Player.transform;
+            var body = Senses.Player.transform;
             // Looking straight up or down leaves no horizontal part, and Normalize then leaves a
             // zero direction.
-            var f = pos.forward;
+            var f = body.forward;
             f.y = 0;
             f.Normalize();
             return new Field
             {
                 Name = name,
                 Seed = plant.Seed,
-                X = pos.position.x,
-                Y = pos.position.y,
-                Z = pos.position.z,
+                X = body.position.x,
+                Y = body.position.y,
+                Z = body.position.z,
                 ForwardX = f.x,
                 ForwardZ = f.z,
                 Count = count,
@@ -327,12 +327,12 @@ namespace AutoVerk.Skills.Farm
             var stones = 0;
             foreach (var plant in found)
             {
-                var lose = PlantData.IsLoose(plant);
-                if (lose)
+                var loose = PlantData.IsLoose(plant);
+                if (loose)
                     stones++;
                 Markers.Pole(
                     plant.transform.position,
-                    lose ? Markers.Clear : Markers.Free,
+                    loose ? Markers.Clear : Markers.Free,
                     Utils.GetPrefabName(plant.gameObject)
                 );
             }

@@ -57,8 +57,8 @@ namespace AutoVerk.Skills.Farm
             int n = Physics.OverlapCapsuleNonAlloc(pos - Vector3.up * footHeight,
                 pos + Vector3.up * headHeight, radius, Hits, WithItems);
 
-            Plant tree = null;
-            Pickable mushroom = null;
+            Plant sapling = null;
+            Pickable pickable = null;
             string blocker = null;
             for (int i = 0; i < n; i++)
             {
@@ -76,7 +76,7 @@ namespace AutoVerk.Skills.Farm
                     // A picked pickable neither counts as a crop nor blocks the spot.
                     if (!pick.GetPicked())
                     {
-                        mushroom = mushroom ?? pick;
+                        pickable = pickable ?? pick;
                     }
                     continue;
                 }
@@ -84,7 +84,7 @@ namespace AutoVerk.Skills.Farm
                 Plant grown = c.GetComponentInParent<Plant>();
                 if (grown != null)
                 {
-                    tree = tree ?? grown;
+                    sapling = sapling ?? grown;
                     continue;
                 }
 
@@ -99,19 +99,19 @@ namespace AutoVerk.Skills.Farm
 
             // Precedence: a pickable wins over a plant, a plant over a blocker, and a blocker over
             // the ground. In each group, the first one found is kept.
-            if (mushroom != null)
+            if (pickable != null)
             {
-                on = mushroom;
-                what = Utils.GetPrefabName(mushroom.gameObject);
+                on = pickable;
+                what = Utils.GetPrefabName(pickable.gameObject);
                 // The plot's own grown crop counts as planted. Another crop takes the spot. Any
                 // other pickable is loose.
                 return plant.Grown.Contains(what) ? SpotState.Planted
                     : PlantData.IsCrop(what) ? SpotState.Taken : SpotState.Loose;
             }
-            if (tree != null)
+            if (sapling != null)
             {
-                on = tree;
-                what = Utils.GetPrefabName(tree.gameObject);
+                on = sapling;
+                what = Utils.GetPrefabName(sapling.gameObject);
                 // Only a plant whose prefab name equals the sapling counts as planted. Any other
                 // plant takes the spot.
                 return what == plant.Sapling ? SpotState.Planted : SpotState.Taken;
