@@ -36,11 +36,11 @@ namespace AutoVerk.Engine
             return this;
         }
 
-        public Param Shows(string label, string section = null, System.Func<FormValues, string> unit = null)
+        public Param Shows(string label, string section = null, System.Func<FormValues, string> hint = null)
         {
             Label = label;
             Section = section;
-            Hint = unit;
+            Hint = hint;
             return this;
         }
 

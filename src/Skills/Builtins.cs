@@ -85,7 +85,7 @@ namespace AutoVerk.Skills
                 Params =
                 {
                     Param.Number("radius", "metres", 10)
-                        .Shows("Radius", unit: _ => "metres around you"),
+                        .Shows("Radius", hint: _ => "metres around you"),
                     Param.Item("item", "only this item, like Wood", "")
                         .WithSuggestions(
                             () => Senses.Around<ItemDrop>(30)
@@ -93,7 +93,7 @@ namespace AutoVerk.Skills
                                 .Select(d => Utils.GetPrefabName(d.gameObject))
                                 .Distinct().OrderBy(n => n),
                             "Anything")
-                        .Shows("Item", unit: _ => "or one kind only"),
+                        .Shows("Item", hint: _ => "or one kind only"),
                 },
                 Create = a => new Collect(a.Number("radius"), a.Item("item")),
             });
@@ -112,13 +112,13 @@ namespace AutoVerk.Skills
                         .WithSuggestions(() => new[] { "@wild" }.Concat(PlantData.RipeAround(50)),
                                          "Everything plantable")
                         .WithNames(Gather.What)
-                        .Shows("Plants", unit: v => v.Text("plants") == "" ? "crops and seeds"
+                        .Shows("Plants", hint: v => v.Text("plants") == "" ? "crops and seeds"
                                                   : v.Text("plants") == "@wild" ? "berries, mushrooms, thistle"
                                                   : "only this kind"),
                     Param.Number("radius", "metres", 20)
-                        .Shows("Radius", unit: _ => "metres around you"),
+                        .Shows("Radius", hint: _ => "metres around you"),
                     Param.Bool("loose", "Pick up stones and wood")
-                        .Shows("Also", unit: _ => "lying around"),
+                        .Shows("Also", hint: _ => "lying around"),
                 },
                 Summary = Gather.Summary,
                 Create = a => new Gather(a.Item("plants"), a.Number("radius"), a.Bool("loose")),
