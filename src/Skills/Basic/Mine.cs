@@ -264,8 +264,8 @@ namespace AutoVerk.Skills.Basic
         {
             Transform body = player.transform;
             Vector3 facing = body.forward;
-            Vector3 level = Quaternion.AngleAxis(pitch, body.right) * facing;
-            Vector3 aimed = new Vector3(facing.x, level.y, facing.z).normalized;
+            Vector3 pitched = Quaternion.AngleAxis(pitch, body.right) * facing;
+            Vector3 aimed = new Vector3(facing.x, pitched.y, facing.z).normalized;
             // The pitched direction is limited to m_maxYAngle degrees away from the level facing,
             // as far as the swing itself can tilt.
             Vector3 attackDir = Vector3.RotateTowards(facing, aimed,
