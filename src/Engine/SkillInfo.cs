@@ -20,23 +20,23 @@ namespace AutoVerk.Engine
         /// </summary>
         public bool Required => Default == null;
 
-        public System.Func<IEnumerable<string>> Suggestions { get; private set; }
+        public Func<IEnumerable<string>> Suggestions { get; private set; }
         public string EmptyText { get; private set; }
         public string Label { get; private set; }
         public string Section { get; private set; }
-        public System.Func<FormValues, string> Hint { get; private set; }
-        public System.Func<FormValues, string> Note { get; private set; }
-        public System.Func<FormValues, bool> Shown { get; private set; }
-        public System.Func<string, string> Names { get; private set; }
+        public Func<FormValues, string> Hint { get; private set; }
+        public Func<FormValues, string> Note { get; private set; }
+        public Func<FormValues, bool> Shown { get; private set; }
+        public Func<string, string> Names { get; private set; }
 
-        public Param WithSuggestions(System.Func<IEnumerable<string>> suggestions, string emptyText = null)
+        public Param WithSuggestions(Func<IEnumerable<string>> suggestions, string emptyText = null)
         {
             Suggestions = suggestions;
             EmptyText = emptyText;
             return this;
         }
 
-        public Param Shows(string label, string section = null, System.Func<FormValues, string> hint = null)
+        public Param Shows(string label, string section = null, Func<FormValues, string> hint = null)
         {
             Label = label;
             Section = section;
@@ -44,16 +44,16 @@ namespace AutoVerk.Engine
             return this;
         }
 
-        public Param WithNote(System.Func<FormValues, string> note) { Note = note; return this; }
+        public Param WithNote(Func<FormValues, string> note) { Note = note; return this; }
 
-        public Param ShownWhen(System.Func<FormValues, bool> shown) { Shown = shown; return this; }
+        public Param ShownWhen(Func<FormValues, bool> shown) { Shown = shown; return this; }
 
-        public Param WithNames(System.Func<string, string> names) { Names = names; return this; }
+        public Param WithNames(Func<string, string> names) { Names = names; return this; }
 
         public ParamButton Button { get; private set; }
 
-        public Param WithButton(string label, System.Func<FormValues, string> press,
-            System.Func<FormValues, bool> shown = null, bool confirm = false, bool clears = false)
+        public Param WithButton(string label, Func<FormValues, string> press,
+            Func<FormValues, bool> shown = null, bool confirm = false, bool clears = false)
         {
             Button = new ParamButton { Label = label, Press = press, Shown = shown, Confirm = confirm, Clears = clears };
             return this;
@@ -118,9 +118,9 @@ namespace AutoVerk.Engine
         public List<Param> Params { get; } = new List<Param>();
         public string Usage => string.Join(" ", new[] { Id }.Concat(Params.Select(p => p.ToString())));
 
-        public System.Func<FormValues, FormSummary> Summary { get; set; }
-        public System.Func<Args, Skill> Create { get; set; }
-        public System.Func<Args, string> Preview { get; set; }
+        public Func<FormValues, FormSummary> Summary { get; set; }
+        public Func<Args, Skill> Create { get; set; }
+        public Func<Args, string> Preview { get; set; }
 
         public bool ForDevelopers { get; set; }
     }
